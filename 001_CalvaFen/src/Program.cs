@@ -1,5 +1,5 @@
 using System;
-using EvmetixLibrary;
+using AnotoLibrary;
 
 namespace CalvaFen
 {
@@ -45,7 +45,7 @@ namespace CalvaFen
             }
 
             // Do the command.
-            EvmetixRegister evmetixRegister = new EvmetixRegister();
+            AnotoRegister evmetixRegister = new AnotoRegister();
             if (command == 0)
             {
                 evmetixRegister.Register();

@@ -79,7 +79,7 @@ namespace NotesInkRetriever.GardeTixInk
         internal static extern void voInkStrokeSetThickness(IntPtr This, double thickness);
 
         [DllImport("GardeTixInk")]
-        internal static extern void voInkStrokeSetMaxPressure(IntPtr This, int maxPressure);
+        internal static extern void voInkStrokeSetMaxPressure(IntPtr This, float maxPressure);
 
         /// <summary>
         /// All four values are 16-bit. An explicit cast from a larger int wraps silently instead of
