@@ -85,6 +85,7 @@ public class RegistrationTests
         new AnotoRegister().DynamicRegister(new FileInfo(source));
         Assert.Equal("layout c", File.ReadAllText(Path.Combine(pads, "c.pad")));
         Assert.Contains(APPLICATION, registered());
+        Assert.Contains("paper c.pad", registered());
 
         // A layout whose name is already in PADs is neither copied nor registered again.
         new RegistrationManager2Class().UnregisterApplication(AnotoInkDataReceiver.APP_NAME);

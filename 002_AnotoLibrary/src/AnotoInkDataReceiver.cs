@@ -60,10 +60,10 @@ namespace AnotoLibrary
                 FileInfo file = new FileInfo(Assembly.GetExecutingAssembly().Location);
                 string folderPath = file.DirectoryName;
 
-                // Only the first line of categories.txt, next to this assembly, is returned. The
-                // reader is never closed.
+                // Only the first line of categories.txt, next to this assembly, is returned.
                 StreamReader tr = new StreamReader(folderPath + Path.DirectorySeparatorChar +"categories.txt");
                 string result = tr.ReadLine();
+                tr.Close();
                 return result;
             }
         }

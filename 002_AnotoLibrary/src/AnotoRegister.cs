@@ -92,7 +92,8 @@ namespace AnotoLibrary
             if (!File.Exists(padDestinationFileName))
             {
                 File.Copy(padFile.FullName, padDestinationFileName);
-                // The application is re-registered after a new layout is added. Unlike
+                Register(padDestinationFileName);
+                // The application is re-registered after the new layout is registered. Unlike
                 // RegisterApplication, an error from this unregister call propagates.
                 registrationManager.UnregisterApplication(AnotoInkDataReceiver.APP_NAME); 
                 RegisterApplication();

@@ -173,6 +173,7 @@ namespace NotesInkRetriever
             string folder = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\GardeTix Documents\notes\AnotoBooks";
             if (testVo != null) {
                 folder = testVo.GetValue("notesFolder", folder).ToString();
+                testVo.Close();
             }
     
             DirectoryInfo dir = new System.IO.DirectoryInfo(folder);
@@ -324,6 +325,7 @@ namespace NotesInkRetriever
             }
 
             object value = key.GetValue(STUDIO_UILOCALEKEY);
+            key.Close();
             if (value != null) {
                 // Turns an underscore locale such as fr_FR into the .NET form fr-FR.
                 resul = value.ToString().Replace('_', '-');
