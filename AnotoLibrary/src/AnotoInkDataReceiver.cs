@@ -111,7 +111,6 @@ namespace AnotoLibrary
             }
             catch (Exception e)
             {
-                string dir = AnotoNotesManager.getNotesFolder().FullName;
                 StreamWriter outputFile = new StreamWriter(AnotoNotesManager.getNotesFolder().FullName + "\\log.txt");
                 outputFile.WriteLine("In NotesInkManagment");
                 outputFile.WriteLine(e);//stack

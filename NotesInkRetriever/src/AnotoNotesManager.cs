@@ -166,8 +166,7 @@ namespace NotesInkRetriever
         public static DirectoryInfo getNotesFolder()
         {
             // Get notes folder from registry entry (if any)
-            RegistryKey HKEY_CURRENT_USER = Registry.CurrentUser;
-            RegistryKey testVo = HKEY_CURRENT_USER.OpenSubKey(@"SOFTWARE\PrilaTro\" +
+            RegistryKey testVo = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\PrilaTro\" +
                                 GARDETIX_ANOTO_IR);
            
             string folder = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\GardeTix Documents\notes\AnotoBooks";
@@ -303,11 +302,8 @@ namespace NotesInkRetriever
 
         private static ResourceManager getResourceManager() 
         {
-            ResourceManager rm 
-              = new ResourceManager("NotesInkRetriever.localization.NotesIRResource", 
-                                    Assembly.GetExecutingAssembly());
-
-            return rm;
+            return new ResourceManager("NotesInkRetriever.localization.NotesIRResource", 
+                                       Assembly.GetExecutingAssembly());
         }
 
         #endregion
@@ -317,8 +313,7 @@ namespace NotesInkRetriever
         {
             string resul = string.Empty;
 
-            RegistryKey HKEY_LOCAL_MACHINE = Registry.LocalMachine;
-            RegistryKey key = HKEY_LOCAL_MACHINE.OpenSubKey(@"SOFTWARE\PrilaTro\" +
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PrilaTro\" +
                                 STUDIO_REGISTRY);
             if (key == null) {
                 return resul;

@@ -240,14 +240,14 @@ namespace NotesInkRetriever
 				voInkStroke = GardeTixAPIWrapper.voCreateInkStroke();
 
 				foreach (PenStroke stroke in pageReq.PenStrokes) {
-					GardeTixAPIWrapper.voInkStrokeSetScale(voInkStroke, (float)(ANOTO_RESOLUTION/8), (float)(ANOTO_RESOLUTION/8));
-					GardeTixAPIWrapper.voInkStrokeSetMaxPressure(voInkStroke, (float)ANOTO_MAX_PRESSURE);
+					GardeTixAPIWrapper.voInkStrokeSetScale(voInkStroke, ANOTO_RESOLUTION/8, ANOTO_RESOLUTION/8);
+					GardeTixAPIWrapper.voInkStrokeSetMaxPressure(voInkStroke, ANOTO_MAX_PRESSURE);
 
 					uint voRed, voGreen, voBlue;
 					AnotoColorToNotes((uint)stroke.Color, out voRed, out voGreen, out voBlue);
                     // Alpha is always 255, fully opaque.
                     GardeTixAPIWrapper.voInkStrokeSetColor(voInkStroke, 255, (int)voRed, (int)voGreen, (int)voBlue);
-					double voThickness = Convert.ToDouble(stroke.LineWidth) * (double)ANOTO_RESOLUTION;
+					double voThickness = Convert.ToDouble(stroke.LineWidth) * ANOTO_RESOLUTION;
 					GardeTixAPIWrapper.voInkStrokeSetThickness(voInkStroke, voThickness);
 
 					for (int i = 0; i < stroke.X.Length; i++) {
