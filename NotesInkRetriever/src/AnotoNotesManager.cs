@@ -166,13 +166,13 @@ namespace NotesInkRetriever
         public static DirectoryInfo getNotesFolder()
         {
             // Get notes folder from registry entry (if any)
-            RegistryKey testVo = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\PrilaTro\" +
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\PrilaTro\" +
                                 GARDETIX_ANOTO_IR);
            
             string folder = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\GardeTix Documents\notes\AnotoBooks";
-            if (testVo != null) {
-                folder = testVo.GetValue("notesFolder", folder).ToString();
-                testVo.Close();
+            if (key != null) {
+                folder = key.GetValue("notesFolder", folder).ToString();
+                key.Close();
             }
     
             DirectoryInfo dir = new System.IO.DirectoryInfo(folder);
